@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 namespace zplconverter
 {
     using ImageMagick;
+    using ImageMagick.Colors;
     using NLog.Config;
     using NLog.Layouts;
     using System.Text;
@@ -29,6 +30,8 @@ namespace zplconverter
 
         private static int RunOptionsAndReturnExitCode(Options opts)
         {
+            MagickNET.Initialize();
+
             /* NLog configuration */
             LoggingConfiguration config = new LoggingConfiguration();
             ConsoleTarget logconsole = new ConsoleTarget("logconsole") { Layout = " - ${time} - ${level:uppercase=true}: ${message}" };
@@ -218,7 +221,7 @@ namespace zplconverter
                         Image _img = _zebra.ZplToPngAndLabel(_label + "^XZ", _width, _height, _round);
                         Logger.Trace("  => OK");
 
-                        using (MagickImage _image = new MagickImage((Bitmap)_img))
+                        using (MagickImage _image = new MagickImage(ToPng(_img)))
                         {
                             /* Trim image if trim option != false */
                             if (opts.Trim != 0 || !string.IsNullOrEmpty(opts.Background))
@@ -227,12 +230,12 @@ namespace zplconverter
                                 _image.Trim();
                                 // Gravity.Center splits the extra size evenly. Trim 10 on a
                                 // 200x100 crop gives 210x110, with 5 pixels on each side.
-                                _image.Extent(_image.Width + opts.Trim, _image.Height + opts.Trim, Gravity.Center, MagickColors.White);
+                                _image.Extent(_image.Width + (uint)opts.Trim, _image.Height + (uint)opts.Trim, Gravity.Center, MagickColors.White);
                                 Logger.Trace("  => OK");
                             }
 
                             /* Add watermarking to image */
-                            using (var _watermark = new MagickImage(Properties.Resources.watermark))
+                            using (var _watermark = new MagickImage(ToPng(Properties.Resources.watermark)))
                             {
                                 // The copy has the label's size, so the tiled watermark covers
                                 // exactly the label area.
@@ -247,9 +250,9 @@ namespace zplconverter
                             if (opts.Transparent || !string.IsNullOrEmpty(opts.Background))
                             {
                                 Logger.Trace("Applying transparency to image ...");
-                                _image.TransparentChroma(System.Drawing.Color.WhiteSmoke, System.Drawing.Color.White);
-                                _image.BackgroundColor = new ColorMono(false);
-                                _image.TransparentChroma(new ColorRGB(255, 255, 255), new ColorRGB(255, Quantum.Max, 255));
+                                _image.TransparentChroma(MagickColors.WhiteSmoke, MagickColors.White);
+                                _image.BackgroundColor = ColorMono.White.ToMagickColor();
+                                _image.TransparentChroma(new ColorRGB(255, 255, 255).ToMagickColor(), new ColorRGB(255, Quantum.Max, 255).ToMagickColor());
                                 Logger.Trace("  => OK");
                             }
 
@@ -331,6 +334,15 @@ namespace zplconverter
             }
 
             return appResult;
+        }
+
+        private static byte[] ToPng(Image image)
+        {
+            using (MemoryStream _stream = new MemoryStream())
+            {
+                image.Save(_stream, System.Drawing.Imaging.ImageFormat.Png);
+                return _stream.ToArray();
+            }
         }
     }
 }
