@@ -45,9 +45,11 @@ namespace zplconverter
             {
                 return null;
             }
-            StreamReader sr = new StreamReader(resp.GetResponseStream());
-
-            return sr.ReadToEnd().Trim();
+            using (resp)
+            using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
+            {
+                return sr.ReadToEnd().Trim();
+            }
         }
         #endregion
     }
