@@ -1,4 +1,5 @@
 using CommandLine;
+using CommandLine.Text;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -22,10 +23,11 @@ namespace zplconverter
 
         /// <summary>
         /// Runs only when parsing succeeds; on bad arguments the parser prints the help itself.
+        /// The exit code is the run's result, or 1 for bad arguments (0 for --help and --version).
         /// </summary>
-        static void Main(string[] args)
+        static int Main(string[] args)
         {
-            Parser.Default.ParseArguments<Options>(args).WithParsed(opts => RunOptionsAndReturnExitCode(opts));
+            return Parser.Default.ParseArguments<Options>(args).MapResult(opts => RunOptionsAndReturnExitCode(opts), errs => errs.IsHelp() || errs.IsVersion() ? 0 : 1);
         }
 
         private static int RunOptionsAndReturnExitCode(Options opts)
@@ -292,6 +294,7 @@ namespace zplconverter
                                 Logger.Info("  => \"" + _outputFile + "\".");
                             }
                         }
+                        _img.Dispose();
 
                         _idx++;
                     }
