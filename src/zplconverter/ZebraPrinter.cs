@@ -2,6 +2,7 @@ using HtmlAgilityPack;
 using System;
 using System.Drawing;
 using System.IO;
+using System.Net;
 
 namespace zplconverter
 {
@@ -106,7 +107,9 @@ namespace zplconverter
             string strLocationHeader = null;
             HtmlDocument doc = new HtmlDocument();
 
-            string data = "data=" + zpl;
+            // Form-encoded so that '&', '+', '%' and '=' in the label reach the printer as written;
+            // the %7E that Clean wrote for '~' is turned back first so it is encoded once.
+            string data = "data=" + WebUtility.UrlEncode(zpl.Replace("%7E", "~"));
             data = data + "&dev=R";
             data = data + "&oname=UNKNOWN";
             data = data + "&otype=ZPL";
@@ -133,10 +136,8 @@ namespace zplconverter
             System.Drawing.Image image;
             try
             {
-                using (Stream stream = new MemoryStream(HttpHelper.Get(completeURL)))
-                {
-                    image = System.Drawing.Image.FromStream(stream);
-                }
+                // The stream stays open for the image's lifetime, as GDI+ reads from it later.
+                image = System.Drawing.Image.FromStream(new MemoryStream(HttpHelper.Get(completeURL)));
             }
             catch (Exception)
             {
