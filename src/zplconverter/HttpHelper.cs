@@ -37,9 +37,10 @@ namespace zplconverter
             req.Method = "POST";
             byte[] bytes = Encoding.ASCII.GetBytes(Parameters);
             req.ContentLength = bytes.Length;
-            Stream os = req.GetRequestStream();
-            os.Write(bytes, 0, bytes.Length);
-            os.Close();
+            using (Stream os = req.GetRequestStream())
+            {
+                os.Write(bytes, 0, bytes.Length);
+            }
             WebResponse resp = req.GetResponse();
             if (resp == null)
             {

@@ -61,16 +61,16 @@ namespace zplconverter.Utils
                     };
 
                     // Case-sensitive: "y" matches the pattern but gives no padding. The width
-                    // counts the start's digits and any '-' sign, so ^SN007,1,Y gives 007, 008 and
-                    // so on.
+                    // counts the start's digits without its '-' sign, so ^SN007,1,Y gives 007, 008
+                    // and so on, and ^SN-02,1,Y gives -02, -01, 00 and so on.
                     if (_match.Groups[3].Value == "Y")
                     {
-                        _ser.Padding = _match.Groups[1].Value.Length;
+                        _ser.Padding = _match.Groups[1].Value.TrimStart('-').Length;
                     }
 
                     // Repeats of the same command are all replaced by one Replace call, so one
                     // entry suffices.
-                    if (!_serialized.Exists(i => i.Value.Equals(_ser.Value, StringComparison.InvariantCultureIgnoreCase)))
+                    if (!_serialized.Exists(i => i.Value.Equals(_ser.Value, StringComparison.Ordinal)))
                     {
                         _serialized.Add(_ser);
                         Logger.Trace("Serialized: " + _ser.Value + " found.");
@@ -92,11 +92,11 @@ namespace zplconverter.Utils
                         _builder.Append(code);
                         foreach (Serialized _serial in _serialized)
                         {
-                            Logger.Trace("  => replace " + _serial.Value + " to ^FD" + (_serial.From + (i * _serial.Step)).ToString().PadLeft(_serial.Padding, '0') + ".");
+                            Logger.Trace("  => replace " + _serial.Value + " to ^FD" + (_serial.From + (i * _serial.Step)).ToString("D" + _serial.Padding) + ".");
                             // Only the copy just appended still holds ^SN text, so replacing
                             // across the whole builder changes only that copy. Label i gets From +
                             // i*Step, so ^SN10,5 gives 10, 15, 20, 25 and 30.
-                            _builder.Replace(_serial.Value, "^FD" + (_serial.From + (i * _serial.Step)).ToString().PadLeft(_serial.Padding, '0'));
+                            _builder.Replace(_serial.Value, "^FD" + (_serial.From + (i * _serial.Step)).ToString("D" + _serial.Padding));
                         }
                     }
                 }
