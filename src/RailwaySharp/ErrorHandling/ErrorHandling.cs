@@ -35,7 +35,7 @@ namespace RailwaySharp.ErrorHandling
 			switch (Tag)
 			{
 				case ResultType.Ok:
-					var ok = (Ok<TSuccess, TMessage>)(object)this;
+					var ok = (Ok<TSuccess, TMessage>)this;
 					return string.Format(
 						"OK: {0} - {1}",
 						ok.Success,
@@ -44,7 +44,7 @@ namespace RailwaySharp.ErrorHandling
 							ok.Messages.Select(v => v.ToString())));
 				// Any tag other than Ok is printed as Bad.
 				default:
-					var bad = (Bad<TSuccess, TMessage>)(object)this;
+					var bad = (Bad<TSuccess, TMessage>)this;
 					return string.Format(
 						"Error: {0}",
 						string.Join(

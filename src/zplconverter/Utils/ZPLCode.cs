@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using NLog;
-using NLog.Targets;
 
 namespace zplconverter.Utils
 {
@@ -23,8 +22,6 @@ namespace zplconverter.Utils
 
     class ZPLCode
     {
-        private ConsoleTarget logconsole = new ConsoleTarget("logconsole");
-
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Removes every CR, LF, tab and form feed, inside field data too, so multi-line text is
