@@ -92,7 +92,7 @@ namespace zplconverter
             }
             catch (Exception ex)
             {
-                throw new Exception(ex.Message.ToString());
+                throw new Exception(ex.Message);
             }
         }
         #endregion
