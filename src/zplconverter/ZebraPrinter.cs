@@ -104,7 +104,7 @@ namespace zplconverter
         /// </summary>
         private string PostZplAndReturnImageName(string zpl)
         {
-            string strLocationHeader = null;
+            string strResponseHtml = null;
             HtmlDocument doc = new HtmlDocument();
 
             // Form-encoded so that '&', '+', '%' and '=' in the label reach the printer as written;
@@ -115,9 +115,9 @@ namespace zplconverter
             data = data + "&otype=ZPL";
             data = data + "&prev=preview";
             data = data + "&pw=";
-            strLocationHeader = HttpHelper.Post(@"http://" + _address + _urlPrefix + "/zpl", data);
+            strResponseHtml = HttpHelper.Post(@"http://" + _address + _urlPrefix + "/zpl", data);
 
-            doc.LoadHtml(strLocationHeader);
+            doc.LoadHtml(strResponseHtml);
 
             string xPath = "/html[1]/body[1]/div[1]/img[1]/@alt[1]";
 
