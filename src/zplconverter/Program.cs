@@ -254,7 +254,7 @@ namespace zplconverter
                                 Logger.Trace("Applying transparency to image ...");
                                 _image.TransparentChroma(MagickColors.WhiteSmoke, MagickColors.White);
                                 _image.BackgroundColor = ColorMono.White.ToMagickColor();
-                                _image.TransparentChroma(new ColorRGB(255, 255, 255).ToMagickColor(), new ColorRGB(255, Quantum.Max, 255).ToMagickColor());
+                                _image.TransparentChroma(new ColorRGB(Quantum.Max, Quantum.Max, Quantum.Max).ToMagickColor(), new ColorRGB(Quantum.Max, Quantum.Max, Quantum.Max).ToMagickColor());
                                 Logger.Trace("  => OK");
                             }
 
